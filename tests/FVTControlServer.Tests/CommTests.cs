@@ -10,7 +10,7 @@ namespace FVTControlServer.Tests
     // The serial line: a socat pair of pseudo-terminals, up for all the tests; Comm.one opens one end.
     public class Line : IDisposable
     {
-        public Process socat = Process.Start("socat", "pty,raw,echo=0,link=/tmp/ttyFVTtest0 pty,raw,echo=0,link=/tmp/ttyFVTtest1");
+        Process socat = Process.Start("socat", "pty,raw,echo=0,link=/tmp/ttyFVTtest0 pty,raw,echo=0,link=/tmp/ttyFVTtest1");
 
         public Line()
         {
