@@ -115,12 +115,16 @@ namespace dllforcomv8_cshare
                 serialPort1.Write(result);
                 sw.Write(DateTime.Now.ToShortTimeString() + "-Send>" + result + "\r\n");
                 int myT = Environment.TickCount;
+                bool resent = false;
                 while (getStatus == int.MinValue)
                 {
                     Thread.Sleep(10);
                     if (Environment.TickCount - myT > 60000)
                     {
+                        if (resent) break;//重发后仍无回复
                         serialPort1.Write(result);
+                        myT = Environment.TickCount;
+                        resent = true;
                     }
                 }
                 sw.Write(DateTime.Now.ToShortTimeString() + "-Send>" + result + " = " + (status == getStatus).ToString() + "\r\n");

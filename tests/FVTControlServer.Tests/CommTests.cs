@@ -1,7 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Ports;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using dllforcomv8_cshare;
 using Xunit;
 
@@ -77,6 +80,21 @@ namespace FVTControlServer.Tests
             Assert.True(Comm.one.SetDeviceStatus(0, 3, new int[] { 1, 0, 1, 1 }, null));
             Assert.Equal("设置结果:0;1,0,1, -> 设备状态:0", station.StandardOutput.ReadLine());
             Assert.Contains("-Send>设置结果:0;1,0,1, = True", File.ReadAllText(DateTime.Now.DayOfYear + "_log.txt"));
+        }
+
+        [Fact]
+        public void SetDeviceStatusResendsOnceAndFailsWhenTheStationDoesNotAnswer()
+        {
+            SerialPort silent = new SerialPort("/tmp/ttyFVTtest1");
+            silent.Encoding = Encoding.UTF8;
+            silent.Open();
+            silent.DiscardInBuffer();
+            Task<bool> set = Task.Run(() => Comm.one.SetDeviceStatus(2, 0, null, null));
+            Assert.False(set.Wait(119000));
+            Assert.True(set.Wait(6000));
+            Assert.False(set.Result);
+            Assert.Equal("设置状态:2设置状态:2", silent.ReadExisting());
+            silent.Close();
         }
 
         [Fact]
