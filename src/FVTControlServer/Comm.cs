@@ -196,9 +196,9 @@ namespace dllforcomv8_cshare
                 {
                     str = reader.ReadToEnd().Split(new char[] { '\r' });
                 }
-                COM = str[0].Split(new char[] { ':' })[1].ToString();
-                Station = int.Parse(str[1].Split(new char[] { ':' })[1].ToString());
-                AwaitTime = int.Parse(str[2].Split(new char[] { ':' })[1].ToString());
+                COM = str[0].Split(new char[] { ':' })[1];
+                Station = int.Parse(str[1].Split(new char[] { ':' })[1]);
+                AwaitTime = int.Parse(str[2].Split(new char[] { ':' })[1]);
             }
             catch (Exception)
             {
